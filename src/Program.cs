@@ -19,10 +19,15 @@ namespace BlobUploader
     {
 
         private static readonly ILog log = LogManager.GetLogger("DefaultAppender");
-        private static readonly string connectionString = @"DefaultEndpointsProtocol=https;AccountName=<account-name>;AccountKey=<account-key>;EndpointSuffix=core.windows.net";
+        private static readonly string connectionString = ConfigurationManager.AppSettings["connectionString"];
         static void Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
+            if (args.Length > 0 && args[0] == "UpdateMimeType")
+            {
+                UpdateMimeType(args);
+                return;
+            }
             do
             {
                 Thread.Sleep(1000);
@@ -109,7 +114,7 @@ namespace BlobUploader
                         log.Info("Request Folder = " + request.Folder);
                         log.Info(string.Format("Request DelAfterUpload = {0}", request.DelAfterUpload));
 
-                            if (blobcontainer == null)
+                            if (blobcontainer == null || blobcontainer.Name != request.Container)
                             {
                                 log.Info("Creating container = " + request.Container);
 
