@@ -140,7 +140,7 @@ namespace BlobUploader
                             var headers = new BlobHttpHeaders
                             {
                                 ContentType = contenttype,
-                                CacheControl = "no-cach"
+                                CacheControl = "no-cache"
                             };
                             blob.SetHttpHeaders(headers);
 
@@ -266,7 +266,7 @@ namespace BlobUploader
                 var headers = new BlobHttpHeaders
                 {
                     ContentType = MimeMapping.MimeUtility.GetMimeMapping(filename),
-                    CacheControl = "no-cach"
+                    CacheControl = "no-cache"
                 };
                 blobReference.SetHttpHeaders(headers);
             }

@@ -69,7 +69,7 @@ namespace BlobUploader.Tests
                 Assert.Equal(content, blob.DownloadContent().Value.Content.ToString());
                 BlobProperties properties = blob.GetProperties();
                 Assert.Equal(type, properties.ContentType);
-                Assert.Equal("no-cach", properties.CacheControl);
+                Assert.Equal("no-cache", properties.CacheControl);
             }
             Assert.All(requests, r => Assert.False(File.Exists(r)));
             Assert.False(File.Exists(text));
@@ -144,7 +144,7 @@ namespace BlobUploader.Tests
             {
                 BlobProperties properties = blob.GetProperties();
                 Assert.Equal(type, properties.ContentType);
-                Assert.Equal("no-cach", properties.CacheControl);
+                Assert.Equal("no-cache", properties.CacheControl);
             }
         }
     }
