@@ -186,7 +186,7 @@ namespace BlobUploader
                 {
 
                     bError = true;
-                    log.Info("Error: " + ex.Message.ToString());
+                    log.Info("Error: " + ex.Message);
 
                 }
 
