@@ -216,7 +216,7 @@ namespace BlobUploader
                 File.Delete(fileToDelete);
                 return true;
             }
-            catch (Exception ex)
+            catch
             {
                 return false;
             }
